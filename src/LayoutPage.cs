@@ -15,6 +15,7 @@ using Xamarin.Plugin.Calendar.Controls;
 using Newtonsoft.Json;
 using ZXing.Net.Mobile.Forms;
 using Plugin.Media;
+using Plugin.Badge.Abstractions;
 
 
 namespace TelroRel

@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Headless;
+using Server;
+using TelroRel;
+using TelroRel.Head;
+using Xamarin.Forms;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    // The app on the platform stand-in against the server stand-in, over data the test writes.
+    public sealed class Handy : IDisposable
+    {
+        static readonly Phone phone = new Phone();
+        public readonly StandInServer Server;
+        public readonly string Ordner;
+        public readonly string Daten;
+
+        // files: name and content of the server's files; ' stands for " in them.
+        public Handy(params string[] files)
+        {
+            Ordner = Directory.CreateTempSubdirectory("telrorel").FullName;
+            Daten = Path.Combine(Ordner, "server");
+            Directory.CreateDirectory(Daten);
+            for (int i = 0; i < files.Length; i += 2) Datei(files[i], files[i + 1]);
+            Server = new StandInServer(Daten);
+            Config.Url = Server.Url;
+            Common.ConfigPath = Path.Combine(Ordner, "app");
+            DependencyService.RegisterSingleton<ITelroRel>(new Geraet(phone, Path.Combine(Ordner, "downloads")));
+        }
+
+        public void Datei(string name, string text)
+        {
+            File.WriteAllText(Path.Combine(Daten, name), text.Replace('\'', '"'));
+        }
+
+        public Handy Start()
+        {
+            phone.Errors.Clear();
+            phone.Load(() => new App());
+            return this;
+        }
+
+        public string Screen { get { return phone.Screen(); } }
+
+        // Waits until the screen shows the text, and returns the screen.
+        public string Zeigt(string text, int ms = 5000)
+        {
+            var end = DateTime.Now.AddMilliseconds(ms);
+            string screen;
+            while (!(screen = Screen).Contains(text))
+            {
+                if (DateTime.Now > end) throw new Xunit.Sdk.XunitException("Nicht auf dem Bildschirm: " + text + "\n" + screen + string.Join("\n", phone.Errors));
+                Thread.Sleep(30);
+            }
+            return screen;
+        }
+
+        public int Zeile(string text)
+        {
+            Zeigt(text);
+            return phone.Find(text);
+        }
+
+        public void Input(string command)
+        {
+            var answer = phone.Input(command);
+            Assert.True(answer == "", answer + "\n" + Screen);
+        }
+
+        public void Tippe(string text) { Input("tap " + Zeile(text)); }
+
+        // Types into the field below the caption.
+        public void Schreibe(string caption, string text) { Input("type " + (Zeile(caption) + 1) + " " + text); }
+
+        public void Dispose()
+        {
+            Server.Dispose();
+            Directory.Delete(Ordner, true);
+        }
+    }
+}
