@@ -16,7 +16,7 @@ namespace TelroRel
 
         public static string Url { get { return Config.Url; } }
         // The app's data folder: token, settings and the stored copies of replies.
-        public static string ConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelroRel");
+        public static string ConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TelroRel");
         public static bool iOS { get { return Device.RuntimePlatform == Device.iOS; } }
         // The device's position as "lat,lon", or null while there is none.
         public static string geopos;

@@ -61,6 +61,22 @@ namespace Tests
             return screen;
         }
 
+        // Waits until the server has had a call that starts with the text.
+        public void ServerHat(string text)
+        {
+            var end = DateTime.Now.AddSeconds(5);
+            while (!Gehoert(text))
+            {
+                if (DateTime.Now > end) throw new Xunit.Sdk.XunitException("Kein Aufruf " + text + " in\n" + string.Join("\n", Server.Log));
+                Thread.Sleep(30);
+            }
+        }
+
+        bool Gehoert(string text)
+        {
+            lock (Server.Log) return Server.Log.Exists(l => l.StartsWith(text));
+        }
+
         public int Zeile(string text)
         {
             Zeigt(text);

@@ -26,7 +26,7 @@ namespace Tests
             handy.Start();
             var screen = handy.Zeigt("• Erste Zeile | Mehr");
             Assert.Contains("== Start ==", screen);
-            Assert.Contains("GET zeilen token=t1", handy.Server.Log);
+            Assert.Contains("GET zeilen&token=t1", handy.Server.Log);
 
             handy.Tippe("[≡ Menü]");
             screen = handy.Zeigt("== Menü ==");

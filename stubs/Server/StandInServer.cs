@@ -17,7 +17,7 @@ namespace Server
         readonly HttpListener listener = new HttpListener();
         public string Folder { get; }
         public string Url { get; }
-        // The calls received, as "GET name token=..." and "exeption: text".
+        // The calls received, as "GET name&more=...&token=..." and "exeption:text".
         public List<string> Log { get; } = new List<string>();
 
         public StandInServer(string folder, int port = 0)
@@ -74,7 +74,7 @@ namespace Server
                     Note(action);
                     return;
                 }
-                Note(request.HttpMethod + " " + action + " token=" + request.QueryString["token"]);
+                Note(request.HttpMethod + " " + WebUtility.UrlDecode(request.Url.Query).Substring("?action=".Length));
                 if (request.HttpMethod == "POST")
                 {
                     using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
