@@ -224,6 +224,7 @@ namespace TelroRel
                         // changed by the user are lost.
                         refreshview.IsRefreshing = true;
                         stackLayout.Children.Clear();
+                        postFields.Clear();
                         BuildControls(item.controls, fields);
                         refreshview.IsRefreshing = false;
                     });

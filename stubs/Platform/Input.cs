@@ -211,6 +211,12 @@ namespace Headless
                 var dialog = Dialogs[Dialogs.Count - 1];
                 return Answer(dialog, dialog is AlertArguments alert ? alert.Cancel ?? alert.Accept : ((ActionSheetArguments)dialog).Cancel);
             }
+            // An open menu closes first, as on Android.
+            if (App.MainPage is FlyoutPage flyout && flyout.IsPresented)
+            {
+                flyout.IsPresented = false;
+                return "";
+            }
             return App.MainPage.SendBackButtonPressed() ? "" : "Zurück verlässt die App.";
         }
 

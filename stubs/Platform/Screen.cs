@@ -188,14 +188,21 @@ namespace Headless
         {
             if (!Visible(e)) return;
             var pad = new string(' ', depth * 2);
-            if (!root && (Input(e) || e is SwipeView))
+            if (!root && Input(e))
             {
                 Draw(e, depth);
                 return;
             }
             if (!root && Tappable(e)) Add(pad + "↗ " + Texts(e), e);
             if (e is Label label) DrawLinks(label, pad);
+            if (e is SwipeView swipe) DrawSwipeItems(swipe, pad);
             foreach (var kid in Kids(e)) DrawInputs(kid, depth, false);
+        }
+
+        void DrawSwipeItems(SwipeView swipe, string pad)
+        {
+            foreach (var item in swipe.RightItems.OfType<SwipeItemView>())
+                if (item.IsVisible) Add(pad + "  ⇠ " + Texts(item), item);
         }
 
         void DrawLinks(Label label, string pad)
@@ -213,7 +220,7 @@ namespace Headless
             {
                 case ListView list:
                     var cells = list.TemplatedItems;
-                    if (cells.Count == 0) Add(pad + "(Liste leer)");
+                    if (cells.Count == 0 && list.ItemsSource != null) Add(pad + "(Liste leer)");
                     for (int i = 0; i < cells.Count; i++)
                     {
                         var cell = cells[i];
@@ -235,6 +242,7 @@ namespace Headless
                     foreach (var item in items) DrawCompound(ItemView(carousel, item), pad + "▭ ", ItemView(carousel, item), depth);
                     return;
                 case IndicatorView indicator:
+                    if (indicator.Count > 1) Add(pad + string.Concat(Enumerable.Range(0, indicator.Count).Select(i => i == indicator.Position ? "●" : "○")));
                     return;
                 case Map map:
                     var region = map.VisibleRegion;
@@ -250,8 +258,7 @@ namespace Headless
                     return;
                 case SwipeView swipe:
                     Draw(swipe.Content, depth);
-                    foreach (var item in swipe.RightItems.OfType<SwipeItemView>())
-                        if (item.IsVisible) Add(pad + "  ⇠ " + Texts(item), item);
+                    DrawSwipeItems(swipe, pad);
                     return;
                 case RefreshView refresh:
                     Add(pad + "[↻ aktualisieren]", refresh);
