@@ -1028,8 +1028,9 @@ namespace TelroRel
                         {
                             if (par == null) return;
                             var id = par.ToString();
+                            // An image message is reached through its image row, which can open the image.
                             if (id != "")
-                                foreach (ChatItem itm in chatItems)
+                                foreach (ChatItem itm in chatItems.FindAll(c => c.Item == null || c.FullUrl != null || !c.Item.details.StartsWith("#BILD:")))
                                     if (itm.id == id)
                                     {
                                         ChatAction(itm);
@@ -1089,8 +1090,8 @@ namespace TelroRel
                                         }
                                         if (chatBtn != null) chatBtn.IsEnabled = false;
                                         // On iOS the list always starts at the first unread
-                                        // message, so the scroll target becomes index 0 of the
-                                        // shown rows.
+                                        // message, so the scroll target becomes the first of the
+                                        // shown messages.
                                         if (Common.iOS)
                                             if (unread >= 0)
                                             {
@@ -1124,7 +1125,7 @@ namespace TelroRel
                                         if (chatBtn != null) chatBtn.IsEnabled = true;
                                         if (unread == -1)
                                             ScrollToListViewEnd();
-                                        else ScrollToListViewPos(unread);
+                                        else ScrollToListViewPos(chatItems.FindIndex(c => c.Item == chatDaten[chatPos + unread]));
                                     }
                                     catch (Exception e)
                                     {

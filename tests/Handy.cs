@@ -86,7 +86,7 @@ namespace Tests
         public void Input(string command)
         {
             var answer = phone.Input(command);
-            Assert.True(answer == "", answer + "\n" + Screen);
+            if (answer != "") throw new Xunit.Sdk.XunitException(answer + "\n" + Screen);
         }
 
         public void Tippe(string text) { Input("tap " + Zeile(text)); }

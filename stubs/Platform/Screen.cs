@@ -32,6 +32,8 @@ namespace Headless
 
         List<Line> lines = new List<Line>();
         readonly ConditionalWeakTable<object, View> itemViews = new ConditionalWeakTable<object, View>();
+        // The row each list was last scrolled to.
+        readonly ConditionalWeakTable<ListView, object> scrolledTo = new ConditionalWeakTable<ListView, object>();
 
         // The screen as text, each line numbered.
         public string Screen()
@@ -179,6 +181,11 @@ namespace Headless
         // A row or card: one line of its texts, then a line for each part of it that takes input.
         void DrawCompound(View view, string prefix, object target, int depth)
         {
+            if (Input(view))
+            {
+                Draw(view, depth + 1);
+                return;
+            }
             var text = Texts(view);
             if (text != "") Add(prefix + text, target);
             DrawInputs(view, depth + 1, true);
@@ -219,12 +226,19 @@ namespace Headless
             switch (e)
             {
                 case ListView list:
+                    if (!list.IsPlatformEnabled)
+                    {
+                        list.ScrollToRequested += (sender, args) => scrolledTo.AddOrUpdate(list, ((ITemplatedItemsListScrollToRequestedEventArgs)args).Item);
+                        list.IsPlatformEnabled = true;
+                    }
+                    scrolledTo.TryGetValue(list, out var scrolled);
                     var cells = list.TemplatedItems;
                     if (cells.Count == 0 && list.ItemsSource != null) Add(pad + "(Liste leer)");
                     for (int i = 0; i < cells.Count; i++)
                     {
                         var cell = cells[i];
-                        if (cell is ViewCell vc) DrawCompound(vc.View, pad + "• ", new Row(list, i, cell, vc.View), depth);
+                        var mark = cell.BindingContext == scrolled ? "⇒ " : "• ";
+                        if (cell is ViewCell vc) DrawCompound(vc.View, pad + mark + Side(vc.View), new Row(list, i, cell, vc.View), depth);
                         else if (cell is TextCell tc) Add(pad + "• " + tc.Text + " | " + tc.Detail, new Row(list, i, cell, null));
                     }
                     return;
@@ -315,6 +329,13 @@ namespace Headless
                 return;
             }
             foreach (var kid in Kids(e)) Draw(kid, depth);
+        }
+
+        // Where a row's view stands: « at the left, » at the right.
+        static string Side(View view)
+        {
+            var side = view.HorizontalOptions.Alignment;
+            return side == LayoutAlignment.Start ? "« " : side == LayoutAlignment.End ? "» " : "";
         }
 
         static string Empty(string placeholder)
