@@ -47,6 +47,10 @@ namespace Tests
         }
 
         public string Screen { get { return phone.Screen(); } }
+        public bool Beendet { get { return phone.HasQuit; } }
+
+        // Waits until the app has had nothing to do for a while.
+        public void Ruhig() { phone.WaitQuiet(200); }
 
         // Waits until the screen shows the text, and returns the screen.
         public string Zeigt(string text, int ms = 5000)
@@ -89,7 +93,17 @@ namespace Tests
             if (answer != "") throw new Xunit.Sdk.XunitException(answer + "\n" + Screen);
         }
 
-        public void Tippe(string text) { Input("tap " + Zeile(text)); }
+        // Taps the line with the text; a button locked while the page loads is tapped again.
+        public void Tippe(string text)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                var answer = phone.Input("tap " + Zeile(text));
+                if (answer == "") return;
+                if (answer != "Der Knopf ist gesperrt.") throw new Xunit.Sdk.XunitException(answer + "\n" + Screen);
+                Thread.Sleep(30);
+            }
+        }
 
         // Types into the field below the caption.
         public void Schreibe(string caption, string text) { Input("type " + (Zeile(caption) + 1) + " " + text); }

@@ -27,7 +27,7 @@ namespace Headless
 
         readonly BlockingCollection<Action> work = new BlockingCollection<Action>();
         readonly List<(DateTime due, TimeSpan interval, Func<bool> callback)> timers = new List<(DateTime, TimeSpan, Func<bool>)>();
-        readonly Thread main;
+        Thread main;
         Page shown;
         Page laidOut;
         bool quit;
@@ -52,13 +52,21 @@ namespace Headless
             DependencyService.Register<ISystemResourcesProvider, Resources>();
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, args) => Dialogs.Add(args));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, args) => Dialogs.Add(args));
+            Boot();
+        }
+
+        void Boot()
+        {
+            quit = false;
             main = new Thread(Loop) { IsBackground = true, Name = "main" };
             main.Start();
         }
 
-        // Hands the app to the platform, as a phone's launcher does: it starts and its MainPage shows.
+        // Hands the app to the platform, as a phone's launcher does: it starts and its MainPage shows;
+        // after the app quit, the phone starts anew.
         public void Load(Func<Application> create)
         {
+            if (quit) Boot();
             Invoke(() =>
             {
                 shown = null;
