@@ -41,12 +41,14 @@ namespace Tests
 
         public Handy Start()
         {
+            phone.Camera.Present = true;
             phone.Errors.Clear();
             phone.Load(() => new App());
             return this;
         }
 
         public string Screen { get { return phone.Screen(); } }
+        public void Camera(bool present) { phone.Camera.Present = present; }
         public bool Beendet { get { return phone.HasQuit; } }
 
         // Waits until the app has had nothing to do for a while.

@@ -134,7 +134,8 @@ namespace Tests
                 "{'name':'galerie','caption':'Galerie','type':'carousel','controls':[]}",
                 "bilder.json", "[{'id':'1','caption':'Urlaub','html':'<p>Schöne Tage</p>','link':'bild&file=101&x=1#Strand\\nbild&file=102&x=2#Berg'}]", "bild.json", "PNG");
             var screen = handy.Zeigt("Unbekannter Typ: quatsch");
-            Assert.Contains("[Bild: unten.png]\n  4 [Bild: oben.png]\n  5 Kachel", screen);
+            Assert.Contains("[Bild: unten.png]\n  4 [Bild: oben.png", screen);
+            Assert.Contains("\n  5 Kachel", screen);
             handy.Zeigt("[Bild: a.png]\n");
             handy.Zeigt("[Bild: b.png]\n");
             handy.Tippe("Kachel");

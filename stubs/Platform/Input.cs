@@ -18,6 +18,7 @@ namespace Headless
             "enter N              drückt Return im Feld N\n" +
             "pick N eintrag       wählt den Eintrag (oder das Datum tt.mm.jjjj) in Zeile N\n" +
             "scan [N] text        gibt dem Scanner (Zeile N) den gelesenen Code\n" +
+            "photo DATEI          die Kamera nimmt dieses Bild auf\n" +
             "back | menu | next | prev | resume\n" +
             "OK | Ja | Nein | ... beantwortet die offene Meldung mit diesem Knopf";
 
@@ -59,6 +60,10 @@ namespace Headless
                 case "enter": return Enter(Target(number));
                 case "pick": return Pick(Target(number), rest);
                 case "scan": return number > 0 ? Scan(Target(number), rest) : Scan(lines.Select(l => l.Target).FirstOrDefault(t => t is ZXingScannerView || t is ZXingScannerPage), command.Substring(5));
+                case "photo":
+                    if (!Camera.Waiting) return "Die Kamera nimmt gerade nicht auf.";
+                    Camera.Take(command.Substring(6).Trim());
+                    return "";
                 case "back": return Back();
                 case "menu": return Menu();
                 case "next": return Turn(1);
@@ -206,6 +211,11 @@ namespace Headless
 
         string Back()
         {
+            if (Camera.Waiting)
+            {
+                Camera.Cancel();
+                return "";
+            }
             if (Dialogs.Count > 0)
             {
                 var dialog = Dialogs[Dialogs.Count - 1];

@@ -38,6 +38,7 @@ namespace Headless
         public readonly List<string> Notices = new List<string>();
         // Exceptions that reached the main loop.
         public readonly List<Exception> Errors = new List<Exception>();
+        public readonly Camera Camera = new Camera();
         public Application App { get; private set; }
         public DateTime LastWork { get; private set; } = DateTime.Now;
         public bool HasQuit { get { return quit; } }
@@ -49,6 +50,7 @@ namespace Headless
             CultureInfo.DefaultThreadCurrentUICulture = german;
             Device.PlatformServices = this;
             Device.Info = new Info();
+            Plugin.Media.CrossMedia.Current = Camera;
             DependencyService.Register<ISystemResourcesProvider, Resources>();
             MessagingCenter.Subscribe<Page, AlertArguments>(this, Page.AlertSignalName, (page, args) => Dialogs.Add(args));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(this, Page.ActionSheetSignalName, (page, args) => Dialogs.Add(args));

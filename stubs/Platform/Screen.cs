@@ -96,6 +96,7 @@ namespace Headless
             if (leaf.BackgroundImageSource != null) Add("[Hintergrund: " + Source(leaf.BackgroundImageSource) + "]");
             if (leaf is ZXingScannerPage scanner) Add("[Scanner: " + scanner.DefaultOverlayTopText + "] (scan N text)", scanner);
             if (leaf is ContentPage content) Draw(content.Content, 0);
+            if (Camera.Waiting) Add("[Kamera nimmt auf: photo DATEI, back bricht ab]");
             if (Dialogs.Count > 0) DrawDialog(Dialogs[Dialogs.Count - 1]);
         }
 
@@ -279,6 +280,7 @@ namespace Headless
                     Draw(refresh.Content, depth);
                     return;
                 case Label label:
+                    if (LabelText(label) == "" && !Tappable(label)) return;
                     Add(pad + LabelText(label), Tappable(label) ? label : null);
                     DrawLinks(label, pad);
                     return;
@@ -314,7 +316,7 @@ namespace Headless
                     if (spinner.IsRunning) Add(pad + "… lädt");
                     return;
                 case Image image:
-                    Add(pad + "[Bild: " + Source(image.Source) + "]", Tappable(image) ? image : null);
+                    Add(pad + "[Bild: " + Source(image.Source) + (image.Scale == 1 ? "" : " ×" + image.Scale.ToString("0.0")) + "]", Tappable(image) ? image : null);
                     return;
                 case WebView web:
                     var html = web.Source as HtmlWebViewSource;
