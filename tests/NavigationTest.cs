@@ -136,8 +136,8 @@ namespace Tests
             var screen = handy.Zeigt("Unbekannter Typ: quatsch");
             Assert.Contains("[Bild: unten.png]\n  4 [Bild: oben.png", screen);
             Assert.Contains("\n  5 Kachel", screen);
-            handy.Zeigt("[Bild: a.png]\n");
-            handy.Zeigt("[Bild: b.png]\n");
+            handy.Zeigt("[Bild: a.png");
+            handy.Zeigt("[Bild: b.png");
             handy.Tippe("Kachel");
             handy.Tippe("• Urlaub");
             screen = handy.Zeigt("Bild 1 / 2");
