@@ -21,9 +21,7 @@ namespace Tests
                 "{'type':'button','caption':'Schreiben','action':'messagessend'}]},{'name':'messagessend','caption':'Senden','type':'stack','controls':[" +
                 "{'type':'field','name':'text','caption':'Text:','value':'#EXTRA4#'},{'type':'field','name':'bild','caption':'Bild:','value':'#EXTRA5#'}," +
                 "{'type':'button','caption':'Senden','webservice':'senden','action':'#refreshchat'}]}]}");
-            Directory.CreateDirectory(Common.ConfigPath);
-            File.WriteAllText(Path.Combine(Common.ConfigPath, "token.txt"), "t");
-            return handy.Start();
+            return handy.Angemeldet();
         }
 
         [Fact]
@@ -81,7 +79,7 @@ namespace Tests
             Assert.Equal(handy.Zeile("Bild:") + 1, handy.Zeile("✎ foto.jpg"));
             handy.Tippe("[Senden]");
             handy.Zeigt("• » 09:00 Ich\n    Neu");
-            Assert.Equal("{\"text\":\"\",\"bild\":\"foto.jpg\"}", File.ReadAllText(Path.Combine(handy.Daten, "senden.posted.json")));
+            Assert.Equal("{\"text\":\"\",\"bild\":\"foto.jpg\"}", handy.Gepostet("senden"));
 
 
             handy.Datei("senden.json", "ERROR:Zu lang|ACTION:#close");

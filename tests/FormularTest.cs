@@ -12,12 +12,8 @@ namespace Tests
             var handy = new Handy(files);
             handy.Datei("layout.json", "{'pages':[{'name':'start','caption':'Formular','type':'scrollview','controls':[" + controls + "]}," +
                 "{'name':'ziel','caption':'Ziel #CAPTION#','type':'stack','controls':[{'type':'label','caption':'Auswahl #ID#'}]}]}");
-            Directory.CreateDirectory(Common.ConfigPath);
-            File.WriteAllText(Path.Combine(Common.ConfigPath, "token.txt"), "t");
-            return handy.Start();
+            return handy.Angemeldet();
         }
-
-        static string Gepostet(Handy handy, string name) { return File.ReadAllText(Path.Combine(handy.Daten, name + ".posted.json")); }
 
         [Fact]
         public void FelderWerdenGepostet()
@@ -54,7 +50,7 @@ namespace Tests
             handy.Input("Ja");
             handy.Zeigt("┌ Hinweis: Gespeichert");
             Assert.Equal("{'f1':'wert1','f2':'pw','f3':'fest','f4':'Hallo Welt','f5':'01.02.2026','f6':'a','f7':'2','f8':'rot','f9':'4','f10':'','f11':'versteckt','c1':'1','c2':'1'}".Replace('\'', '"'),
-                Gepostet(handy, "senden"));
+                handy.Gepostet("senden"));
         }
 
         [Fact]
@@ -94,7 +90,7 @@ namespace Tests
             handy.Schreibe("Menge 12:", "5");
             handy.Tippe("[Buchen 12]");
             handy.Zeigt("┌ Hinweis: gebucht");
-            Assert.Equal("{\"menge\":\"5\"}", Gepostet(handy, "buchen"));
+            Assert.Equal("{\"menge\":\"5\"}", handy.Gepostet("buchen"));
         }
     }
 }

@@ -13,12 +13,8 @@ namespace Tests
         {
             var handy = new Handy(files);
             handy.Datei("layout.json", "{'pages':[" + seiten + ",{'name':'ort','caption':'Ort #CAPTION#','type':'stack','controls':[]}]}");
-            Directory.CreateDirectory(Common.ConfigPath);
-            File.WriteAllText(Path.Combine(Common.ConfigPath, "token.txt"), "t");
-            return handy.Start();
+            return handy.Angemeldet();
         }
-
-        static string Gepostet(Handy handy, string name) { return File.ReadAllText(Path.Combine(handy.Daten, name + ".posted.json")); }
 
         [Fact]
         public void FotosUndBilder()
@@ -36,7 +32,7 @@ namespace Tests
             handy.Zeigt("[Kamera nimmt auf");
             handy.Input("photo " + foto);
             handy.Zeigt("[Aufnahme]");
-            Assert.Equal("{\"foto\":\"Rk9UTw==\"}", Gepostet(handy, "foto"));
+            Assert.Equal("{\"foto\":\"Rk9UTw==\"}", handy.Gepostet("foto"));
             handy.Tippe("[Vorschau]");
             handy.Tippe("[Foto]");
             handy.Input("photo " + foto);
@@ -48,7 +44,7 @@ namespace Tests
             handy.Tippe("[Speichern]");
             handy.ServerHat("POST speichern");
             handy.Ruhig();
-            Assert.Equal("{\"fotoname\":\"alt.jpg\",\"foto\":\"QUxU\"}", Gepostet(handy, "speichern"));
+            Assert.Equal("{\"fotoname\":\"alt.jpg\",\"foto\":\"QUxU\"}", handy.Gepostet("speichern"));
             handy.Input("back");
 
             handy.Tippe("[Upload]");
@@ -56,7 +52,7 @@ namespace Tests
             handy.Tippe("[Senden]");
             handy.ServerHat("POST senden");
             handy.Ruhig();
-            Assert.Equal("{\"fotoname\":\"\",\"foto\":\"\",\"videoname\":\"\",\"video\":\"\",\"filename\":\"\",\"file\":\"\"}", Gepostet(handy, "senden"));
+            Assert.Equal("{\"fotoname\":\"\",\"foto\":\"\",\"videoname\":\"\",\"video\":\"\",\"filename\":\"\",\"file\":\"\"}", handy.Gepostet("senden"));
 
             handy.Input("back");
             handy.Start().Camera(false);
@@ -79,7 +75,7 @@ namespace Tests
             handy.Zeigt("[Scanner: Align the barcode within the frame]");
             handy.Input("scan QR-XYZ");
             handy.Zeigt("✎ QR-XYZ");
-            Assert.Equal("{\"code\":\"ABC123\",\"vorn\":\"\",\"code3\":\"\",\"wert\":\"abc\"}", Gepostet(handy, "code"));
+            Assert.Equal("{\"code\":\"ABC123\",\"vorn\":\"\",\"code3\":\"\",\"wert\":\"abc\"}", handy.Gepostet("code"));
         }
 
         [Fact]

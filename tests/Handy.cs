@@ -47,6 +47,17 @@ namespace Tests
             return this;
         }
 
+        // Starts the app logged in (token "t").
+        public Handy Angemeldet()
+        {
+            Directory.CreateDirectory(Common.ConfigPath);
+            File.WriteAllText(Path.Combine(Common.ConfigPath, "token.txt"), "t");
+            return Start();
+        }
+
+        // What the app posted to the webservice.
+        public string Gepostet(string name) { return File.ReadAllText(Path.Combine(Daten, name + ".posted.json")); }
+
         public string Screen { get { return phone.Screen(); } }
         public void Camera(bool present) { phone.Camera.Present = present; }
         public bool Beendet { get { return phone.HasQuit; } }

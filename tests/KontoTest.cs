@@ -36,7 +36,7 @@ namespace Tests
             handy.Tippe("[Anmelden]");
             var screen = handy.Zeigt("┌ Fehler: Passwort falsch");
             Assert.Contains("== Anmeldung ==", screen);
-            Assert.Equal("{\"benutzer\":\"anna\",\"passwort\":\"geheim\"}", File.ReadAllText(Path.Combine(handy.Daten, "login.posted.json")));
+            Assert.Equal("{\"benutzer\":\"anna\",\"passwort\":\"geheim\"}", handy.Gepostet("login"));
             Assert.False(File.Exists(Datei("token.txt")));
 
             handy.Input("OK");
@@ -58,9 +58,7 @@ namespace Tests
         public void SeitendatenFuellenSeiteUndAuswahl()
         {
             using var handy = new Handy("layout.json", Seiten, "kunde.json", "{'caption':'Müller GmbH','extra1':'Berlin','details':'Großkunde','status':'aktiv','kundenname':'Hans'}");
-            Directory.CreateDirectory(Common.ConfigPath);
-            File.WriteAllText(Datei("token.txt"), "t");
-            handy.Start();
+            handy.Angemeldet();
             handy.Tippe("[Kunde]");
             var screen = handy.Zeigt("== Müller GmbH ==");
             Assert.Contains("Ort: Berlin / Großkunde", screen);
@@ -78,9 +76,8 @@ namespace Tests
         {
             using var handy = new Handy("layout.json", Seiten, "kunde.json", "{}");
             Directory.CreateDirectory(Common.ConfigPath);
-            File.WriteAllText(Datei("token.txt"), "t");
             File.WriteAllText(Datei("config.txt"), "server=alt\n");
-            handy.Start();
+            handy.Angemeldet();
             handy.Tippe("[Einstellungen]");
             Assert.Equal(handy.Zeile("Server:") + 1, handy.Zeile("✎ alt"));
             handy.Schreibe("Server:", "neu");
@@ -106,9 +103,7 @@ namespace Tests
         public void InfoUndFehlerbericht()
         {
             using var handy = new Handy("layout.json", Seiten);
-            Directory.CreateDirectory(Common.ConfigPath);
-            File.WriteAllText(Datei("token.txt"), "t");
-            handy.Start();
+            handy.Angemeldet();
             handy.Tippe("[Info]");
             var screen = handy.Zeigt("Offline-Dateien:");
             Assert.Contains("App-Verzeichnis:\n", screen.Replace("\n    ", "\n"));

@@ -19,9 +19,7 @@ namespace Tests
             var tabs = seiten.Contains("'tab2'") ? "['start','tab2']" : "[]";
             handy.Datei("layout.json", "{'pages':[" + seiten + ",{'name':'detail','caption':'#CAPTION#','type':'stack','controls':[{'type':'label','caption':'Details: #DETAILS#'}]}," +
                 "{'name':'eigen','caption':'Eigen #ID#','type':'stack','controls':[]}],'menu':[{'caption':'Start','action':'start'}],'statictabs':" + tabs + "}");
-            Directory.CreateDirectory(Common.ConfigPath);
-            File.WriteAllText(Path.Combine(Common.ConfigPath, "token.txt"), "t");
-            return handy.Start();
+            return handy.Angemeldet();
         }
 
         [Fact]

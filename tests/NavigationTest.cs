@@ -12,9 +12,7 @@ namespace Tests
         {
             var handy = new Handy(files);
             handy.Datei("layout.json", "{'pages':[" + seiten + "],'statictabs':" + (seiten.Contains("'tab2'") ? "['start','tab2']" : "[]") + "}");
-            Directory.CreateDirectory(Common.ConfigPath);
-            File.WriteAllText(Path.Combine(Common.ConfigPath, "token.txt"), "t");
-            return handy.Start();
+            return handy.Angemeldet();
         }
 
         // Waits until the server had n calls that start with the text, and checks there are no more.
