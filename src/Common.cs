@@ -4,6 +4,7 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -63,7 +64,7 @@ namespace TelroRel
 
         static void CallWebservice(string ws, string post, Action<string> ok, Action<string> err, bool store, bool dropOnSwitch)
         {
-            var cancel = App.cts.Token;
+            var cancel = dropOnSwitch ? App.cts.Token : CancellationToken.None;
             var uri = GetUri("action=" + ws);
             Task.Run(async () =>
             {
