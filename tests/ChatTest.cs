@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using TelroRel;
 using Xunit;
@@ -15,13 +16,10 @@ namespace Tests
 
         static Handy Chat(string typ, string nachrichten, params string[] files)
         {
-            var handy = new Handy(files);
-            handy.Datei("nachrichten.json", nachrichten);
-            handy.Datei("layout.json", "{'pages':[{'name':'start','caption':'Chat','type':'stack','controls':[{'type':'" + typ + "','webservice':'nachrichten'}," +
+            return Handy.Seiten("{'name':'start','caption':'Chat','type':'stack','controls':[{'type':'" + typ + "','webservice':'nachrichten'}," +
                 "{'type':'button','caption':'Schreiben','action':'messagessend'}]},{'name':'messagessend','caption':'Senden','type':'stack','controls':[" +
                 "{'type':'field','name':'text','caption':'Text:','value':'#EXTRA4#'},{'type':'field','name':'bild','caption':'Bild:','value':'#EXTRA5#'}," +
-                "{'type':'button','caption':'Senden','webservice':'senden','action':'#refreshchat'}]}]}");
-            return handy.Angemeldet();
+                "{'type':'button','caption':'Senden','webservice':'senden','action':'#refreshchat'}]}", files.Append("nachrichten.json").Append(nachrichten).ToArray());
         }
 
         [Fact]

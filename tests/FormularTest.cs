@@ -1,4 +1,3 @@
-using System.IO;
 using TelroRel;
 using Xunit;
 
@@ -9,10 +8,8 @@ namespace Tests
     {
         static Handy Formular(string controls, params string[] files)
         {
-            var handy = new Handy(files);
-            handy.Datei("layout.json", "{'pages':[{'name':'start','caption':'Formular','type':'scrollview','controls':[" + controls + "]}," +
-                "{'name':'ziel','caption':'Ziel #CAPTION#','type':'stack','controls':[{'type':'label','caption':'Auswahl #ID#'}]}]}");
-            return handy.Angemeldet();
+            return Handy.Seiten("{'name':'start','caption':'Formular','type':'scrollview','controls':[" + controls + "]}," +
+                "{'name':'ziel','caption':'Ziel #CAPTION#','type':'stack','controls':[{'type':'label','caption':'Auswahl #ID#'}]}", files);
         }
 
         [Fact]

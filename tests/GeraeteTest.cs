@@ -1,6 +1,4 @@
-using System;
 using System.IO;
-using Plugin.Media;
 using TelroRel;
 using Xunit;
 
@@ -11,9 +9,7 @@ namespace Tests
     {
         static Handy Seiten(string seiten, params string[] files)
         {
-            var handy = new Handy(files);
-            handy.Datei("layout.json", "{'pages':[" + seiten + ",{'name':'ort','caption':'Ort #CAPTION#','type':'stack','controls':[]}]}");
-            return handy.Angemeldet();
+            return Handy.Seiten(seiten + ",{'name':'ort','caption':'Ort #CAPTION#','type':'stack','controls':[]}", files);
         }
 
         [Fact]

@@ -47,6 +47,16 @@ namespace Tests
             return this;
         }
 
+        // The app, logged in, on these pages with the menu entry "Start"; with a page "tab2", start and
+        // tab2 are static tabs.
+        public static Handy Seiten(string seiten, params string[] files)
+        {
+            var handy = new Handy(files);
+            var tabs = seiten.Contains("'tab2'") ? "['start','tab2']" : "[]";
+            handy.Datei("layout.json", "{'pages':[" + seiten + "],'menu':[{'caption':'Start','action':'start'}],'statictabs':" + tabs + "}");
+            return handy.Angemeldet();
+        }
+
         // Starts the app logged in (token "t").
         public Handy Angemeldet()
         {

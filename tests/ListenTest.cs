@@ -1,4 +1,3 @@
-using System.IO;
 using System.Threading;
 using Plugin.Badge;
 using TelroRel;
@@ -12,14 +11,11 @@ namespace Tests
         const string Zeilen = "[{'id':'1','caption':'Apfel','details':'rot','badge':'2','swipecaption1':'Erledigt','swipecommand1':'erledigt&id=1','swipevisible1':true}," +
             "{'id':'2','caption':'Birne','details':'gelb','badge':'3','action':'eigen'},{'id':'3','caption':'Kirsche','details':'rot und klein'}]";
 
-        // The pages, with a detail page; with tabs, start and the page "tab2" are static tabs.
+        // The pages, with a detail page and the page "eigen".
         static Handy Seiten(string seiten, params string[] files)
         {
-            var handy = new Handy(files);
-            var tabs = seiten.Contains("'tab2'") ? "['start','tab2']" : "[]";
-            handy.Datei("layout.json", "{'pages':[" + seiten + ",{'name':'detail','caption':'#CAPTION#','type':'stack','controls':[{'type':'label','caption':'Details: #DETAILS#'}]}," +
-                "{'name':'eigen','caption':'Eigen #ID#','type':'stack','controls':[]}],'menu':[{'caption':'Start','action':'start'}],'statictabs':" + tabs + "}");
-            return handy.Angemeldet();
+            return Handy.Seiten(seiten + ",{'name':'detail','caption':'#CAPTION#','type':'stack','controls':[{'type':'label','caption':'Details: #DETAILS#'}]}," +
+                "{'name':'eigen','caption':'Eigen #ID#','type':'stack','controls':[]}", files);
         }
 
         [Fact]

@@ -8,13 +8,6 @@ namespace Tests
     // Jobs 11 and 12: navigation, toolbar and visibility rules; page types.
     public class NavigationTest
     {
-        static Handy Seiten(string seiten, params string[] files)
-        {
-            var handy = new Handy(files);
-            handy.Datei("layout.json", "{'pages':[" + seiten + "],'statictabs':" + (seiten.Contains("'tab2'") ? "['start','tab2']" : "[]") + "}");
-            return handy.Angemeldet();
-        }
-
         // Waits until the server had n calls that start with the text, and checks there are no more.
         static void Aufrufe(Handy handy, string text, int n)
         {
@@ -32,7 +25,7 @@ namespace Tests
         [Fact]
         public void SeitenOeffnenUndSchliessen()
         {
-            using var handy = Seiten("{'name':'start','caption':'Start','type':'stack','controls':[{'type':'button','caption':'Öffnen','action':'zwei'}," +
+            using var handy = Handy.Seiten("{'name':'start','caption':'Start','type':'stack','controls':[{'type':'button','caption':'Öffnen','action':'zwei'}," +
                 "{'type':'button','caption':'Fehlt','action':'gibtsnicht'}],'menu':[{'caption':'Hilfe','action':'zwei'}],'context':[{'caption':'Alarm','action':'#alert','name':'Titel','value':'Wert'}]}," + Zwei,
                 "zweidaten.json", "{}", "zliste.json", "[{'id':'1','caption':'Zeile','dial':'111~222'}]");
             handy.Tippe("[Fehlt]");
@@ -77,7 +70,7 @@ namespace Tests
         [Fact]
         public void LayoutWechselnUndAktionen()
         {
-            using var handy = Seiten("{'name':'start','caption':'Start','type':'stack','controls':[{'type':'button','caption':'Wechseln','action':':drei'}," +
+            using var handy = Handy.Seiten("{'name':'start','caption':'Start','type':'stack','controls':[{'type':'button','caption':'Wechseln','action':':drei'}," +
                 "{'type':'button','caption':'Behalten','action':'>vier'},{'type':'button','caption':'Web','action':'https://example.org/seite'}," +
                 "{'type':'button','caption':'Html','action':'#html:https://example.org/h'},{'type':'button','caption':'Pdf','action':'pdf:https://example.org/a.pdf'}," +
                 "{'type':'button','caption':'Zeigen','action':'#show:gruppe'},{'type':'buttonsub','caption':'Unterpunkt','name':'gruppe'},{'type':'buttonsub','caption':'Anderer','name':'andere'}," +
@@ -125,7 +118,7 @@ namespace Tests
         [Fact]
         public void AbsoluteSeiteUndGalerie()
         {
-            using var handy = Seiten("{'name':'start','caption':'Start','type':'absolute','config':{'margin':'5'},'controls':[{'type':'image','value':'oben.png','config':{'sekunden':'1'}}," +
+            using var handy = Handy.Seiten("{'name':'start','caption':'Start','type':'absolute','config':{'margin':'5'},'controls':[{'type':'image','value':'oben.png','config':{'sekunden':'1'}}," +
                 "{'type':'imagelower','value':'unten.png'},{'type':'images','value':'a.png,b.png','config':{'sekunden':'1'}}," +
                 "{'type':'box2x3','caption':'Kachel','value':'2,3','color':'#ff0000,#ffffff,18,B','action':'liste'},{'type':'quatsch'}]}," +
                 "{'name':'liste','caption':'Liste','type':'scrollview','config':{'marginview':'1,2,3,4'},'controls':[{'type':'listview','webservice':'bilder','action':'galerie'}]}," +
