@@ -268,8 +268,9 @@ namespace Headless
                     Add(pad + "[Scanner" + (scanner.Options.UseFrontCameraIfAvailable ? ", Frontkamera" : "") + (scanner.IsScanning ? "" : ", aus") + "] (scan N text)", scanner);
                     return;
                 case ZXingBarcodeImageView qr:
-                    var matrix = qr.Encode();
-                    Add(pad + "[QR-Code " + matrix.Width + "x" + matrix.Height + ": " + qr.BarcodeValue + "]");
+                    // An empty code is drawn as an empty image.
+                    var matrix = string.IsNullOrEmpty(qr.BarcodeValue) ? null : qr.Encode();
+                    Add(pad + "[QR-Code" + (matrix == null ? "" : " " + matrix.Width + "x" + matrix.Height) + ": " + qr.BarcodeValue + "]");
                     return;
                 case SwipeView swipe:
                     Draw(swipe.Content, depth);
