@@ -160,7 +160,8 @@ namespace Headless
         }
 
         // As a phone does: the pages on screen are platform-enabled, and the page the user sees
-        // appears while the one before disappears.
+        // appears while the one before disappears, again until the page on screen is the one that
+        // appeared (a page may open another while it appears).
         void ShowPages()
         {
             var pages = ShownPages();
@@ -177,6 +178,7 @@ namespace Headless
             shown = leaf;
             old?.SendDisappearing();
             leaf.SendAppearing();
+            ShowPages();
         }
 
         // Runs the action on the main thread and waits for it.
