@@ -51,7 +51,7 @@ namespace Tests
             Assert.Equal("{\"fotoname\":\"\",\"foto\":\"\",\"videoname\":\"\",\"video\":\"\",\"filename\":\"\",\"file\":\"\"}", handy.Gepostet("senden"));
 
             handy.Input("back");
-            handy.Start().Camera(false);
+            handy.Start().Input("camera off");
             handy.Tippe("[Aufnahme]");
             handy.Zeigt("┌ Info: keine Kamera verfügbar");
         }

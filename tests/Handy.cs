@@ -69,7 +69,6 @@ namespace Tests
         public string Gepostet(string name) { return File.ReadAllText(Path.Combine(Daten, name + ".posted.json")); }
 
         public string Screen { get { return phone.Screen(); } }
-        public void Camera(bool present) { phone.Camera.Present = present; }
         public bool Beendet { get { return phone.HasQuit; } }
 
         // Waits until the app has had nothing to do for a while.

@@ -19,6 +19,7 @@ namespace Headless
             "pick N eintrag       wählt den Eintrag (oder das Datum tt.mm.jjjj) in Zeile N\n" +
             "scan [N] text        gibt dem Scanner (Zeile N) den gelesenen Code\n" +
             "photo DATEI          die Kamera nimmt dieses Bild auf\n" +
+            "camera off | on      schaltet die Kamera des Telefons ab oder wieder an\n" +
             "back | menu | next | prev | resume\n" +
             "OK | Ja | Nein | ... beantwortet die offene Meldung mit diesem Knopf";
 
@@ -63,6 +64,10 @@ namespace Headless
                 case "photo":
                     if (!Camera.Waiting) return "Die Kamera nimmt gerade nicht auf.";
                     Camera.Take(command.Substring(6).Trim());
+                    return "";
+                case "camera":
+                    if (arg != "off" && arg != "on") return "Unbekannter Befehl. " + Help;
+                    Camera.Present = arg == "on";
                     return "";
                 case "back": return Back();
                 case "menu": return Menu();
