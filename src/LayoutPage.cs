@@ -1719,7 +1719,7 @@ namespace TelroRel
                             // copy, filtered by the "suche" field.
                             if (ctl.action == "#refreshlistview")
                             {
-                                var header = Common.Read(ctl.webservice);
+                                var header = Common.Read(Replace(ctl.webservice));
                                 var suche = fields.ContainsKey("suche") ? fields["suche"].ToLower() : null;
                                 var list = ListViewBuildList(header, suche);
                                 listview.ItemsSource = list;

@@ -40,8 +40,8 @@ namespace Tests
         public void NeuLadenVomServerOderAusDerKopie()
         {
             using var handy = Seiten("{'name':'start','caption':'Liste','type':'stack','controls':[{'type':'field','name':'suche','caption':'Suche:'}," +
-                "{'type':'listview','webservice':'liste'},{'type':'button','caption':'Neu','action':'#reloadlistview'}," +
-                "{'type':'button','caption':'Aktualisieren','webservice':'liste','action':'#refreshlistview'},{'type':'button','caption':'Kopie','action':'#refreshlistview:liste'}]}",
+                "{'type':'listview','webservice':'liste&nutzer=#TOKEN#'},{'type':'button','caption':'Neu','action':'#reloadlistview'},{'type':'button','caption':'Aktualisieren'," +
+                "'webservice':'liste&nutzer=#TOKEN#','action':'#refreshlistview'},{'type':'button','caption':'Kopie','action':'#refreshlistview:liste&nutzer=#TOKEN#'}]}",
                 "liste.json", Zeilen);
             handy.Zeigt("• Apfel");
             handy.Datei("liste.json", "[{'id':'4','caption':'Dattel','details':'braun'},{'id':'5','caption':'Feige','details':'rot'}]");
