@@ -65,8 +65,7 @@ namespace Headless
                     if (!Camera.Waiting) return "Die Kamera nimmt gerade nicht auf.";
                     Camera.Take(command.Substring(6).Trim());
                     return "";
-                case "camera":
-                    if (arg != "off" && arg != "on") return "Unbekannter Befehl. " + Help;
+                case "camera" when arg == "off" || arg == "on":
                     Camera.Present = arg == "on";
                     return "";
                 case "back": return Back();
