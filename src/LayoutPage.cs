@@ -1260,7 +1260,7 @@ namespace TelroRel
             // is 0 and the button is hidden.
             var newPos = chatPos - chatChunkSize < 0 ? 0 : chatPos - chatChunkSize;
             // chatInsert set to 1 makes AddToChat insert rows at the top in order, each new row
-            // after the previous one, instead of appending.
+            // after the previous one, instead of appending, until it is set back to 0 below.
             chatInsert = 1;
             var vor = "";
             chatBtn.IsVisible = newPos > 0;
@@ -1276,6 +1276,7 @@ namespace TelroRel
             // as the last inserted row, it is removed so the day is not shown twice.
             if ((chatItems[chatInsert - 1].Typ == "") && (chatItems[chatInsert - 1].Vor == vor))
                 chatItems.RemoveAt(chatInsert - 1);
+            chatInsert = 0;
 
             chatBtn.IsEnabled = true;
             chatPos = newPos;

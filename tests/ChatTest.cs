@@ -42,13 +42,17 @@ namespace Tests
         {
             using var handy = Chat("chat2", "[{'id':'1','caption':'14.12.2026 08:00 A','details':'eins','link':'l','status':''},{'id':'2','caption':'14.12.2026 08:01 A','details':'zwei','link':'l','status':''}," +
                 "{'id':'3','caption':'14.12.2026 08:02 A','details':'drei','link':'l','status':''},{'id':'4','caption':'14.12.2026 08:03 A','details':'vier','link':'l','status':''}," +
-                "{'id':'5','caption':'14.12.2026 08:04 A','details':'fünf','link':'l','status':''}]");
+                "{'id':'5','caption':'14.12.2026 08:04 A','details':'fünf','link':'l','status':''}]", "senden.json", "[{'id':'9','caption':'14.12.2026 09:00 Ich','details':'Neu','link':'r','status':''}]");
             Assert.DoesNotContain("drei", handy.Zeigt("vier"));
             handy.Tippe("[ältere laden (3)]");
             handy.Tippe("[ältere laden (1)]");
             var screen = handy.Zeigt("eins");
             Assert.DoesNotContain("ältere laden", screen);
             Assert.Single(Regex.Matches(screen, "14.12.2026"));
+            // A message sent after loading older ones is appended at the end.
+            handy.Tippe("[Schreiben]");
+            handy.Tippe("[Senden]");
+            Assert.Matches("eins[\\s\\S]*fünf[\\s\\S]*Neu", handy.Zeigt("Neu"));
         }
 
         [Fact]
