@@ -1873,8 +1873,11 @@ namespace TelroRel
                         {
                             ms.Write(buffer, 0, read);
                         }
-                        (postFields["foto"] as Entry).Text = Convert.ToBase64String(ms.ToArray());
-                        var fotoname = postFields["fotoname"] as Entry;
+                        fs.stream.Dispose();
+                        // buttonvideo and buttonfile post into "video" or "file", all others into "foto".
+                        var art = ctl.type == "buttonvideo" || ctl.type == "buttonfile" ? ctl.type.Substring(6) : "foto";
+                        (postFields[art] as Entry).Text = Convert.ToBase64String(ms.ToArray());
+                        var fotoname = postFields.ContainsKey(art + "name") ? postFields[art + "name"] as Entry : null;
                         if (fotoname != null) fotoname.Text = fs.filename;
                         // The stream is rewound so the preview reads the picture from its start.
                         ms.Position = 0;
