@@ -1485,8 +1485,9 @@ namespace TelroRel
                             stackLayout.ForceLayout();
 
                         }
-                        catch (Exception)
+                        catch (Exception e)
                         {
+                            Common.CallWebservice("exeption:" + e.Message + "\r\n" + e.StackTrace, (result2) => { }, (result2) => { });
                         }
                     },
                     (result) =>
@@ -2071,6 +2072,7 @@ namespace TelroRel
                         {
                             ms.Write(buffer, 0, read);
                         }
+                        s.Dispose();
 
                         (postFields["foto"] as Entry).Text = Convert.ToBase64String(ms.ToArray());
                         // Without a control the photo is only shown; with one, the control's
@@ -2794,7 +2796,7 @@ namespace TelroRel
             // ToHex returns "#AARRGGBB"; Substring(3) drops "#" and alpha, so white gives
             // "FFFFFF".
             css += "background-color:#" + AppColors.Back.ToHex().Substring(3) + ";";
-            css += "color:" + AppColors.Text.ToHex().Substring(3) + ";";
+            css += "color:#" + AppColors.Text.ToHex().Substring(3) + ";";
             return "<HTML><BODY style=\"" + css + "\">" + html + "</BODY></HTML>";
         }
 
@@ -2823,6 +2825,8 @@ namespace TelroRel
             {
                 // Unlike the plain slider this one keeps running while paused, and goes on when
                 // the page is shown again.
+                // It ends once its page is closed or a rebuild has replaced its layout.
+                if (Page.Parent == null || absolute.Parent == null) return false;
                 if (App.layoutPage != this) return true;
 
                 var image = new Image();
