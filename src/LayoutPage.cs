@@ -461,10 +461,10 @@ namespace TelroRel
                     }
                     if (ctl.type == "waiting")
                     {
-                        var sender = new ActivityIndicator();
-                        sender.IsVisible = true;
-                        sender.IsRunning = true;
-                        stackLayout.Children.Add(sender);
+                        var indicator = new ActivityIndicator();
+                        indicator.IsVisible = true;
+                        indicator.IsRunning = true;
+                        stackLayout.Children.Add(indicator);
                         ButtonClick(ctl);
                         continue;
                     }
@@ -815,22 +815,22 @@ namespace TelroRel
                         }
                         if (ctl.type == "fieldsearch")
                         {
-                            var SearchBar1 = new SearchBar();
-                            SearchBar1.Placeholder = "Suchbegriff";
-                            SearchBar1.TextColor = GetItemColor(ctl, AppColors.Text, 0);
-                            SearchBar1.BackgroundColor = GetItemColor(ctl, AppColors.Back, 1);
+                            var searchBar = new SearchBar();
+                            searchBar.Placeholder = "Suchbegriff";
+                            searchBar.TextColor = GetItemColor(ctl, AppColors.Text, 0);
+                            searchBar.BackgroundColor = GetItemColor(ctl, AppColors.Back, 1);
                             // Calendar pages start the search at today's date.
-                            if (Cal != null) SearchBar1.Text = DateTime.Now.ToString("dd.MM.yyyy");
-                            Common.SetFont(SearchBar1);
-                            SearchBar1.PlaceholderColor = AppColors.PlaceholdersText;
-                            AutomationProperties.SetIsInAccessibleTree(SearchBar1, true);
-                            AutomationProperties.SetHelpText(SearchBar1, "Suchbegriff");
-                            postFields.Add(name, SearchBar1);
-                            SearchBar1.TextChanged += (sender, e) =>
+                            if (Cal != null) searchBar.Text = DateTime.Now.ToString("dd.MM.yyyy");
+                            Common.SetFont(searchBar);
+                            searchBar.PlaceholderColor = AppColors.PlaceholdersText;
+                            AutomationProperties.SetIsInAccessibleTree(searchBar, true);
+                            AutomationProperties.SetHelpText(searchBar, "Suchbegriff");
+                            postFields.Add(name, searchBar);
+                            searchBar.TextChanged += (sender, e) =>
                             {
                                 ButtonClick(ctl);
                             };
-                            stackLayout.Children.Add(SearchBar1);
+                            stackLayout.Children.Add(searchBar);
                             continue;
                         }
                         if (ctl.type == "fieldscan" || ctl.type == "fieldscanfront")
@@ -1721,9 +1721,9 @@ namespace TelroRel
                             // copy, filtered by the "suche" field.
                             if (ctl.action == "#refreshlistview")
                             {
-                                var header = Common.Read(Replace(ctl.webservice));
+                                var json = Common.Read(Replace(ctl.webservice));
                                 var suche = fields.ContainsKey("suche") ? fields["suche"].ToLower() : null;
-                                var list = ListViewBuildList(header, suche);
+                                var list = ListViewBuildList(json, suche);
                                 listview.ItemsSource = list;
                                 return;
                             }
@@ -1735,9 +1735,9 @@ namespace TelroRel
                 if (ctl.action.StartsWith("#refreshlistview:"))
                 {
                     Dictionary<string, string> fields = GetPostFields();
-                    var header = Common.Read(Replace(ctl.action.Substring("#refreshlistview:".Length)));
+                    var json = Common.Read(Replace(ctl.action.Substring("#refreshlistview:".Length)));
                     var suche = fields.ContainsKey("suche") ? fields["suche"].ToLower() : null;
-                    var list = ListViewBuildList(header, suche);
+                    var list = ListViewBuildList(json, suche);
                     listview.ItemsSource = list;
                     return;
                 }
@@ -2007,19 +2007,19 @@ namespace TelroRel
                     contentPage.Title = string.IsNullOrEmpty(ctl.caption)
                         ? string.IsNullOrEmpty(auswahl.caption) ? "" : auswahl.caption
                         : ctl.caption;
-                    var stackLayout2 = new StackLayout();
+                    var stack = new StackLayout();
                     var button = GetButton("zurück");
                     button.Clicked += (sender, e) =>
                     {
                         ButtonClick(new ControlItem { action = ">" + pageitem.name });
                     };
-                    stackLayout2.Children.Add(button);
+                    stack.Children.Add(button);
                     var web = GetWebView();
                     if (auswahl != null) Auswahl = auswahl;
                     web.Source = Replace(action.Substring(6));
 
-                    stackLayout2.Children.Add(web);
-                    (Page as ContentPage).Content = stackLayout2;
+                    stack.Children.Add(web);
+                    (Page as ContentPage).Content = stack;
                 }
                 else
                     if (action.StartsWith("pdf:"))
@@ -2105,11 +2105,11 @@ namespace TelroRel
                     main.statictab.CurrentPage = main.statictab.Children[p];
                     return;
                 }
-                var p2 = main.CreatePage(pItem, this, auswahl, null, AccountID);
+                var page = main.CreatePage(pItem, this, auswahl, null, AccountID);
                 if (main.Detail is NavigationPage)
-                    await Page.Navigation.PushAsync(p2);
+                    await Page.Navigation.PushAsync(page);
                 else
-                    main.Detail = p2;
+                    main.Detail = page;
             }
             else
             {
@@ -2168,9 +2168,9 @@ namespace TelroRel
                             bool ok = true;
                             // Every search word must appear in the caption or details; caption and
                             // details are lowercased, so the words must be too.
-                            foreach (string suche2 in suchen)
-                                if (!string.IsNullOrEmpty(suche2.Trim()))
-                                    if (!itm.caption.ToLower().Contains(suche2.Trim()) && !itm.details.ToLower().Contains(suche2.Trim()))
+                            foreach (string wort in suchen)
+                                if (!string.IsNullOrEmpty(wort.Trim()))
+                                    if (!itm.caption.ToLower().Contains(wort.Trim()) && !itm.details.ToLower().Contains(wort.Trim()))
                                     {
                                         ok = false;
                                         break;
@@ -2728,19 +2728,19 @@ namespace TelroRel
             if (list != null)
                 foreach (var ctl in list)
                 {
-                    var sender = IsActionVisible(ctl);
-                    if (sender != null)
+                    var s = IsActionVisible(ctl);
+                    if (s != null)
                     {
-                        if (sender != "") sender = ": " + sender;
+                        if (s != "") s = ": " + s;
                         var mi = new ToolbarItem();
-                        mi.Text = ctl.caption + sender;
+                        mi.Text = ctl.caption + s;
                         if (!string.IsNullOrEmpty(ctl.icon)) mi.IconImageSource = ctl.icon;
                         mi.Order = order;
                         // On iOS the toolbar item uses a Command instead of the Clicked event.
                         if (!Common.iOS)
-                            mi.Clicked += (_sender, _e) => ButtonClick(ctl);
+                            mi.Clicked += (sender, e) => ButtonClick(ctl);
                         else
-                            mi.Command = new Command((sender2) => ButtonClick(ctl));
+                            mi.Command = new Command((par) => ButtonClick(ctl));
                         Page.ToolbarItems.Add(mi);
                     }
                 }
@@ -2940,26 +2940,26 @@ namespace TelroRel
                             // that order.
                             var color = ctl.color == null ? null : ctl.color.Split(',');
                             var lay = ctl.type.Substring(3);
-                            var ret = ctl.value;
+                            var cell = ctl.value;
                             int anzcol = Convert.ToInt32(Common.Parse(ref lay, "x"));
                             int anzrow = Convert.ToInt32(lay);
-                            int col = Convert.ToInt32(Common.Parse(ref ret, ","));
-                            int row = Convert.ToInt32(ret);
-                            var delta1 = 0.1;
+                            int col = Convert.ToInt32(Common.Parse(ref cell, ","));
+                            int row = Convert.ToInt32(cell);
+                            var h = 0.1;
                             // For "box3x4" with value "2,4" the box is centered in column 2 (x
                             // 0.5), is one third wide and sits in the bottom row (y 1.0); each row
                             // above is 0.11 higher.
                             var xx = anzcol == 1 ? 0 : (col - 1.0) / (anzcol - 1);
                             var yy = 1.0 - 0.11 * (anzrow - row);
                             var w = 1.0 / anzcol;
-                            var button = new BoxView();
-                            button.Margin = new Thickness(10);
-                            button.CornerRadius = 20;
-                            if (color != null && color.Length > 0) button.Color = Color.FromHex(color[0]);
+                            var box = new BoxView();
+                            box.Margin = new Thickness(10);
+                            box.CornerRadius = 20;
+                            if (color != null && color.Length > 0) box.Color = Color.FromHex(color[0]);
 
-                            AbsoluteLayout.SetLayoutBounds(button, new Rectangle(xx, yy, w, delta1));
-                            AbsoluteLayout.SetLayoutFlags(button, AbsoluteLayoutFlags.PositionProportional | AbsoluteLayoutFlags.SizeProportional);
-                            absolute.Children.Add(button);
+                            AbsoluteLayout.SetLayoutBounds(box, new Rectangle(xx, yy, w, h));
+                            AbsoluteLayout.SetLayoutFlags(box, AbsoluteLayoutFlags.PositionProportional | AbsoluteLayoutFlags.SizeProportional);
+                            absolute.Children.Add(box);
                             var label = new Label();
                             label.Text = ctl.caption;
                             if (color != null && color.Length > 1) label.TextColor = Color.FromHex(color[1]);
@@ -2975,7 +2975,7 @@ namespace TelroRel
                             var gesture = new TapGestureRecognizer();
                             gesture.Tapped += (sender, args) => ButtonClick(ctl);
                             label.GestureRecognizers.Add(gesture);
-                            AbsoluteLayout.SetLayoutBounds(label, new Rectangle(xx, yy, w, delta1));
+                            AbsoluteLayout.SetLayoutBounds(label, new Rectangle(xx, yy, w, h));
                             AbsoluteLayout.SetLayoutFlags(label, AbsoluteLayoutFlags.PositionProportional | AbsoluteLayoutFlags.SizeProportional);
                             absolute.Children.Add(label);
                         }
