@@ -1175,7 +1175,7 @@ namespace TelroRel
                     if (ctl.type == "qrcode")
                     {
                         var value = fields != null && fields.ContainsKey(ctl.value) ? fields[ctl.value] : Replace(ctl.value);
-                        ZXing.Net.Mobile.Forms.ZXingBarcodeImageView qrCodeImage = GenerateQR(value);
+                        ZXingBarcodeImageView qrCodeImage = GenerateQR(value);
                         stackLayout.Children.Add(qrCodeImage);
 
                         continue;
@@ -2059,7 +2059,7 @@ namespace TelroRel
                     options.PhotoSize = Plugin.Media.Abstractions.PhotoSize.MaxWidthHeight;
                     options.MaxWidthHeight = Convert.ToInt32(ctl.value);
                 }
-                var photo = await Plugin.Media.CrossMedia.Current.TakePhotoAsync(options);
+                var photo = await CrossMedia.Current.TakePhotoAsync(options);
                 if (photo != null)
                 {
                     var s = photo.GetStream();
@@ -2496,7 +2496,7 @@ namespace TelroRel
             label.LineBreakMode = LineBreakMode.WordWrap;
             label.Margin = new Thickness(3);
             label.Text = text;
-            label.HorizontalTextAlignment = Xamarin.Forms.TextAlignment.Center;
+            label.HorizontalTextAlignment = TextAlignment.Center;
             label.TextColor = AppColors.Text;
             label.BackgroundColor = AppColors.Back;
             Common.SetFont(label);
@@ -2518,9 +2518,9 @@ namespace TelroRel
             return btn;
         }
 
-        private Xamarin.Forms.Span AddSpan(string text, int fontsize, string art = "", Color? color = null)
+        private Span AddSpan(string text, int fontsize, string art = "", Color? color = null)
         {
-            var span = new Xamarin.Forms.Span();
+            var span = new Span();
             span.Text = text;
             span.FontSize = fontsize;
             Common.SetFont(span);
@@ -2585,9 +2585,9 @@ namespace TelroRel
             return pos;
         }
 
-        private Xamarin.Forms.Span AddSpan(StringSection section)
+        private Span AddSpan(StringSection section)
         {
-            var span = new Xamarin.Forms.Span();
+            var span = new Span();
             span.Text = section.Text;
             span.FontSize = 18;
             Common.SetFont(span);
@@ -2774,12 +2774,12 @@ namespace TelroRel
                 {
                     // Drops the 7-character "mailto:" prefix; this assumes the URL starts with it.
                     var email = new[] { e.Url.Substring(7) };
-                    Xamarin.Essentials.Email.ComposeAsync("", "", email);
+                    Email.ComposeAsync("", "", email);
                     e.Cancel = true;
                 }
                 else if (e.Url.ToLower().Contains("tel:"))
                 {
-                    Xamarin.Essentials.PhoneDialer.Open(e.Url);
+                    PhoneDialer.Open(e.Url);
                     e.Cancel = true;
                 }
                 else
@@ -2970,7 +2970,7 @@ namespace TelroRel
                             if (color != null && color.Length > 3) label.FontAttributes = color[3] == "B" ? FontAttributes.Bold : FontAttributes.None;
                             label.VerticalOptions = LayoutOptions.FillAndExpand;
                             label.VerticalTextAlignment = TextAlignment.Center;
-                            label.HorizontalOptions = LayoutOptions.FillAndExpand; ;
+                            label.HorizontalOptions = LayoutOptions.FillAndExpand;
                             label.HorizontalTextAlignment = TextAlignment.Center;
                             var gesture = new TapGestureRecognizer();
                             gesture.Tapped += (sender, args) => ButtonClick(ctl);
