@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Job 10: the chat.
+    // The chat.
     public class ChatTest
     {
         const string Nachrichten = "[{'id':'1','caption':'13.12.2026 10:00 Hans','details':'Siehe https://example.org/x und <A href=\\'https://example.org/y\\'>Link</A>','link':'l','status':''}," +

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 4 and 5: forms post what the user typed or chose, and handle the reply; nested controls.
+    // Forms post what the user typed or chose, and handle the reply; nested controls.
     public class FormularTest
     {
         static Handy Formular(string controls, params string[] files)

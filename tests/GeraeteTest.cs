@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 14 to 18: photos and files, scanning, maps, images, html and timers, downloads.
+    // Photos and files, scanning, maps, images, html and timers, downloads.
     public class GeraeteTest
     {
         static Handy Seiten(string seiten, params string[] files)

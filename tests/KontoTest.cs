@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 2, 3, 13 and 19: login and logout, page data, settings, diagnostics.
+    // Login and logout, page data, settings, diagnostics.
     public class KontoTest
     {
         const string Seiten = "{'pages':[" +

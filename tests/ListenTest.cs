@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 6 to 9: lists, badges, refreshing, carousel.
+    // Lists, badges, refreshing, carousel.
     public class ListenTest
     {
         const string Zeilen = "[{'id':'1','caption':'Apfel','details':'rot','badge':'2','swipecaption1':'Erledigt','swipecommand1':'erledigt&id=1','swipevisible1':true}," +

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Jobs 11 and 12: navigation, toolbar and visibility rules; page types.
+    // Navigation, toolbar and visibility rules; page types.
     public class NavigationTest
     {
         // Waits until the server had n calls that start with the text, and checks there are no more.

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Tests
 {
-    // Job 1: the app loads its layout and shows the start page (the login page without a token) and the
+    // The app loads its layout and shows the start page (the login page without a token) and the
     // menu; a failing page call or an unreachable server shows "Fehler" and the "error" page.
     public class StartTest
     {
